@@ -10,7 +10,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
-using Lextm.SharpSnmpLib.Security;
 using System.ServiceProcess;
 
 namespace BrameVo
