@@ -626,7 +626,8 @@ namespace BrameVo
                                             reqWmi.CollectId, reqWmi.ServerIp, jsuccessFlg, parsedJobj.GetValue("error")));
                         }
 
-                        string count = parsedJobj.GetValue("count").ToString();
+                        // An error without "count" reads as 0, so the reply carries the error text.
+                        string count = parsedJobj.GetValue("count")?.ToString() ?? "0";
                         string message = "OK";
 
                         Dictionary<string, Object> responseMap = new Dictionary<string, Object>();
@@ -1310,9 +1311,9 @@ namespace BrameVo
             string savePath = tmpPath + '\\' + collectId + compute + ".json";
 
             // Both sides are made absolute so that ".." or a rooted part in collectId is resolved
-            // before comparing. The trailing backslash keeps a sibling such as "temp2\x" from
-            // passing as a prefix match of "temp".
-            string fullTmpPath = Path.GetFullPath(tmpPath).TrimEnd('\\') + '\\';
+            // before comparing. The trailing directory separator keeps a sibling such as "temp2\x"
+            // from passing as a prefix match of "temp".
+            string fullTmpPath = Path.GetFullPath(tmpPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // OrdinalIgnoreCase is used because Windows paths compare without case.
             if (!Path.GetFullPath(savePath).StartsWith(fullTmpPath, StringComparison.OrdinalIgnoreCase))
             {
