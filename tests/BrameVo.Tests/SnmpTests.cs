@@ -145,14 +145,14 @@ namespace BrameVo.Tests
         public void TtlCacheKeepsAnEntryForItsTtlAfterTheLastUpdate()
         {
             string value;
-            var cache = new TTLCache<string, string>(TimeSpan.FromMilliseconds(600));
+            var cache = new TTLCache<string, string>(TimeSpan.FromMilliseconds(1000));
             cache.AddOrUpdate("k", "a");
-            Thread.Sleep(400);
+            Thread.Sleep(600);
             cache.AddOrUpdate("k", "b");
-            Thread.Sleep(400);
+            Thread.Sleep(600);
             Assert.True(cache.TryGetValue("k", out value));
             Assert.Equal("b", value);
-            Thread.Sleep(400);
+            Thread.Sleep(600);
             Assert.False(cache.TryGetValue("k", out value));
 
             var never = new TTLCache<string, string>(TimeSpan.Zero);
