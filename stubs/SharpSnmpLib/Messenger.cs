@@ -110,11 +110,10 @@ namespace Lextm.SharpSnmpLib.Messaging
                         throw new TimeoutException(timeout);
                     }
                     socket.ReceiveTimeout = left;
-                    EndPoint from = new IPEndPoint(endpoint.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
-                    int length;
+                    EndPoint from = endpoint;
                     try
                     {
-                        length = socket.ReceiveFrom(buffer, ref from);
+                        socket.ReceiveFrom(buffer, ref from);
                     }
                     catch (SocketException e) when (e.SocketErrorCode == SocketError.TimedOut || e.SocketErrorCode == SocketError.WouldBlock)
                     {
@@ -125,7 +124,7 @@ namespace Lextm.SharpSnmpLib.Messaging
                     // error-index, variable bindings.
                     int pos = 0;
                     byte tag;
-                    var fields = Children(Read(buffer.Take(length).ToArray(), ref pos, out tag));
+                    var fields = Children(Read(buffer, ref pos, out tag));
                     var pdu = Children(fields[2].Item2);
                     if (SnmpValue.Signed(pdu[0].Item2) != requestId)
                     {
