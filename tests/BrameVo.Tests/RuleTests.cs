@@ -1,7 +1,6 @@
 using GaldeVex;
 using System;
 using System.IO;
-using System.Linq;
 using Xunit;
 
 namespace BrameVo.Tests
