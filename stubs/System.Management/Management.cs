@@ -1,7 +1,8 @@
 // Stand-in for the queried machine's WMI service, which this machine lacks (Mono's System.Management
 // throws NotImplementedException from ManagementScope.Connect on). Every server answers from one
 // JSON repository, the file that the WMI_REPOSITORY environment variable names: class name to
-// instances, property to value. It evaluates the WQL it is given: SELECT * or a list of properties
+// instances, property to value, where an array of numbers is a uint8 array (byte[]) and one of text a
+// string[]. It evaluates the WQL it is given: SELECT * or a list of properties
 // FROM a class, with an optional WHERE of comparisons joined by AND. Only the members that QuaraLin
 // calls are here.
 using Newtonsoft.Json.Linq;
@@ -254,7 +255,8 @@ namespace System.Management
         {
             if (token.Type == JTokenType.Array)
             {
-                return token.Select(t => (string)t).ToArray();
+                return token.First != null && token.First.Type == JTokenType.Integer
+                    ? (object)token.Select(t => (byte)t).ToArray() : token.Select(t => (string)t).ToArray();
             }
             return (token as JValue).Value;
         }

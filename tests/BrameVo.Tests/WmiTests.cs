@@ -36,7 +36,10 @@ namespace BrameVo.Tests
             Assert.True((bool)json["successFlg"]);
             Assert.Equal("1", (string)json["count"]);
             string[] lines = File.ReadAllLines((string)json["saveFilePath"]);
-            Assert.Equal("System", (string)JObject.Parse(lines[0])["Logfile"]);
+            JObject saved = JObject.Parse(lines[0]);
+            Assert.Equal("System", (string)saved["Logfile"]);
+            Assert.Equal("1,2,3", (string)saved["Data"]);
+            Assert.Equal("Windows Update,running", (string)saved["InsertionStrings"]);
             Assert.Single(lines);
         }
 
