@@ -42,7 +42,9 @@ namespace BrameVo.Tests
 
         /// <summary>
         /// Writes lorrilia-site.conf with a free port and the given lines, and has EnviromentUtil
-        /// read it: each write gets a write time of its own, which EnviromentUtil compares.
+        /// read it: each write gets a write time of its own, which EnviromentUtil compares. The
+        /// second call is for the first load, after which EnviromentUtil only notes the write time
+        /// on its next call; without it the next Configure's file would not be read.
         /// </summary>
         public static int Configure(params string[] lines)
         {
