@@ -91,8 +91,9 @@ namespace GaldeVex
                     if (reply.Status == IPStatus.Success)
                     {
                         recvCount++;
-                        // Zero doubles as "no sample yet" for both min and max.
-                        if (min == 0 || reply.RoundtripTime < min)
+                        // The first reply sets min, since 0 ms is a real sample; zero doubles as "no
+                        // sample yet" for max alone.
+                        if (recvCount == 1 || reply.RoundtripTime < min)
                         {
                             min = reply.RoundtripTime;
                         }
@@ -118,6 +119,10 @@ namespace GaldeVex
                 {
                     message = e.Message;
                 }
+            }
+            finally
+            {
+                ping.Dispose();
             }
             bool successFlg = recvCount > 0 ? true : false;
             long avg = 0;
@@ -179,57 +184,59 @@ namespace GaldeVex
                 throw new ArgumentException("Timeout value must be higher than 0.");
             }
 
-            var pinger = new Ping();
-            var pingOptions = new PingOptions(1, true);
-            var pingReplyTime = new Stopwatch();
-
-            PingReply reply;
-            do
+            using (var pinger = new Ping())
             {
-                // Times the whole Send call, not the reply's RoundtripTime. It is reset after each
-                // hop because Start accumulates.
-                pingReplyTime.Start();
-                reply = pinger.Send(address, timeout, new byte[1], pingOptions);
-                pingReplyTime.Stop();
+                var pingOptions = new PingOptions(1, true);
+                var pingReplyTime = new Stopwatch();
 
-                string hostname = string.Empty, replyHost = string.Empty;
-                if (reply.Address != null)
+                PingReply reply;
+                do
                 {
-                    try
+                    // Times the whole Send call, not the reply's RoundtripTime. It is reset after each
+                    // hop because Start accumulates.
+                    pingReplyTime.Start();
+                    reply = pinger.Send(address, timeout, new byte[1], pingOptions);
+                    pingReplyTime.Stop();
+
+                    string hostname = string.Empty, replyHost = string.Empty;
+                    if (reply.Address != null)
                     {
-                        // Lookups run only when the hop answered. A SocketException can leave
-                        // replyHost empty, or both names empty.
-                        hostname = Dns.GetHostEntry(Dns.GetHostName()).HostName;
-                        replyHost = Dns.GetHostEntry(reply.Address).HostName;
+                        try
+                        {
+                            // Lookups run only when the hop answered. A SocketException can leave
+                            // replyHost empty, or both names empty.
+                            hostname = Dns.GetHostEntry(Dns.GetHostName()).HostName;
+                            replyHost = Dns.GetHostEntry(reply.Address).HostName;
+                        }
+                        catch (SocketException)
+                        {
+                            // unknown host
+                        }
                     }
-                    catch (SocketException)
+
+                    yield return new TracertEntry()
                     {
-                        // unknown host
+                        HopID = pingOptions.Ttl,
+                        Address = (reply.Address == null ? "N/A" : reply.Address.ToString()),
+                        Hostname = hostname,
+                        RepliedHostname = replyHost,
+                        ReplyTime = pingReplyTime.ElapsedMilliseconds,
+                        ReplyStatus = reply.Status
+                    };
+
+                    // Only TtlExpired and TimedOut move on to the next hop. Success and every other
+                    // status yield their entry and then stop. With maxHops 3, at most TTLs 1, 2 and 3
+                    // are probed.
+                    if (reply.Status != IPStatus.TtlExpired && reply.Status != IPStatus.TimedOut)
+                    {
+                        break;
                     }
-                }
 
-                yield return new TracertEntry()
-                {
-                    HopID = pingOptions.Ttl,
-                    Address = (reply.Address == null ? "N/A" : reply.Address.ToString()),
-                    Hostname = hostname,
-                    RepliedHostname = replyHost,
-                    ReplyTime = pingReplyTime.ElapsedMilliseconds,
-                    ReplyStatus = reply.Status
-                };
+                    pingOptions.Ttl++;
+                    pingReplyTime.Reset();
 
-                // Only TtlExpired and TimedOut move on to the next hop. Success and every other
-                // status yield their entry and then stop. With maxHops 3, at most TTLs 1, 2 and 3
-                // are probed.
-                if (reply.Status != IPStatus.TtlExpired && reply.Status != IPStatus.TimedOut)
-                {
-                    break;
-                }
-
-                pingOptions.Ttl++;
-                pingReplyTime.Reset();
-
-            } while (reply.Status != IPStatus.Success && pingOptions.Ttl <= maxHops);
+                } while (reply.Status != IPStatus.Success && pingOptions.Ttl <= maxHops);
+            }
         }
         public static string FormatDetail(PingEntry pingEntry)
         {
