@@ -21,7 +21,10 @@ namespace BrameVo
         readonly string datetimeFormat;
         readonly string logDirectory;
         private int maxHistory = 60;
-        readonly object fileLock = new object();
+        /// <summary>
+        /// Static like the queue it guards, so every logger instance takes the same lock.
+        /// </summary>
+        static readonly object fileLock = new object();
         /// <summary>
         /// Static, so it is shared by every logger instance.
         /// </summary>
@@ -93,11 +96,11 @@ namespace BrameVo
                     return;
                 }
 
-                // Queued before taking the lock. Whoever holds the lock writes out every pending
-                // line, so a line may go out with another call's write.
-                logQueue.Enqueue(text);
+                // Queued under the lock. Whoever holds the lock writes out every pending line, so a
+                // line left by a failed write goes out with the next call's write.
                 lock (fileLock)
                 {
+                    logQueue.Enqueue(text);
                     createLogFileName();
                     // Append creates the file if missing. FileShare.Read lets others read the log
                     // while it is open.
@@ -131,10 +134,8 @@ namespace BrameVo
             // first write after start never compresses.
             if (!string.IsNullOrEmpty(logFilename) && !logFilename.Equals(logFilePath))
             {
-                // zip current logFilename
-                SingleGZip(logFilename);
-                // delete logFilename
-                if (File.Exists(logFilename))
+                // zip current logFilename, and delete it only once its archive is written
+                if (File.Exists(logFilename) && SingleGZip(logFilename))
                 {
                     File.Delete(logFilename);
                 }
@@ -150,7 +151,10 @@ namespace BrameVo
             logFilename = logFilePath;
         }
 
-        private void SingleGZip(string source)
+        /// <summary>
+        /// False when the archive could not be written; the source is then left as it is.
+        /// </summary>
+        private bool SingleGZip(string source)
         {
             try
             {
@@ -163,9 +167,11 @@ namespace BrameVo
                     inStream.Read(buff, 0, buff.Length);
                     destination.Write(buff, 0, buff.Length);
                 }
+                return true;
             } catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                return false;
             }
         }
 
