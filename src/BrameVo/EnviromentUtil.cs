@@ -75,8 +75,9 @@ namespace BrameVo
 
         public static Dictionary<string, string> GetProperties()
         {
-            // The lock guards the shared dictionary and the load times. Callers get that same
-            // dictionary, not a copy.
+            // The lock guards the shared dictionary and the load times. Callers get the dictionary
+            // of the last load, not a copy; a reload fills a new one, so one already handed out is
+            // never changed while its caller reads it.
             lock (lockObject)
             {
                 string lorriliaConfig = GetHomeDirectory() + "\\etc\\lorrilia-site.conf";
@@ -92,7 +93,7 @@ namespace BrameVo
                     return properties;
                 }
 
-                properties.Clear();
+                properties = new Dictionary<string, string>();
                 foreach (string str in File.ReadAllLines(lorriliaConfig))
                 {
                     if (!string.IsNullOrWhiteSpace(str))
