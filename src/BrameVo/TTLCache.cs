@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 
 namespace BrameVo
 {
@@ -37,9 +38,11 @@ namespace BrameVo
                 }
                 else
                 {
-                    Tuple<TValue, DateTime> temp;
-                    // Another reader may have removed it first, which only prints a message.
-                    if (!cache.TryRemove(key, out temp))
+                    // Removes this expired entry only, never one that AddOrUpdate has put in its
+                    // place since. Another reader may have removed it first, or a writer replaced
+                    // it, which only prints a message.
+                    if (!((ICollection<KeyValuePair<TKey, Tuple<TValue, DateTime>>>)cache).Remove(
+                            new KeyValuePair<TKey, Tuple<TValue, DateTime>>(key, data)))
                     {
                         Console.WriteLine(String.Format("Unable to remove {0}", key));
                     }
