@@ -1,15 +1,16 @@
 // Stand-in for the Windows Service Control Manager behind ServiceController, which Mono lacks (its
 // ServiceController throws NotImplementedException). A service is an executable of its name in the
 // folder that the SCM_SERVICES_DIR environment variable names; Start launches it and keeps its pid
-// beside it in <name>.pid, and it is Running while that process lives. BrameVo compiles this file
-// on non-Windows builds only, where it wins over the framework's type (warning CS0436).
+// beside it in <name>.pid, and it is Running while that process lives. Like the framework's, it is
+// a Component that callers dispose. BrameVo compiles this file on non-Windows builds only, where it
+// wins over the framework's type (warning CS0436).
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
 namespace System.ServiceProcess
 {
-    public class ServiceController
+    public class ServiceController : ComponentModel.Component
     {
         private readonly string name;
         private readonly string executable;

@@ -233,24 +233,27 @@ namespace BrameVo
                 }
                 Log.Info(string.Format("Lorrilia Watcher Invoked"));
 
-                ServiceController sc = new ServiceController(LORRILIA_SERVICE_NAME);
-                // Only Stopped triggers a start. Pending or Paused states are left for a later
-                // tick.
-                if(sc.Status == ServiceControllerStatus.Running)
+                // Disposed at the end of each tick, so no handle outlives its check.
+                using (ServiceController sc = new ServiceController(LORRILIA_SERVICE_NAME))
                 {
-                    Log.Info(string.Format("Lorrilia Service is running."));
-                }
-                else if (sc.Status == ServiceControllerStatus.Stopped)
-                {
-                    Log.Info(string.Format("Lorrilia Service Start."));
-                    sc.Start();
+                    // Only Stopped triggers a start. Pending or Paused states are left for a later
+                    // tick.
+                    if(sc.Status == ServiceControllerStatus.Running)
+                    {
+                        Log.Info(string.Format("Lorrilia Service is running."));
+                    }
+                    else if (sc.Status == ServiceControllerStatus.Stopped)
+                    {
+                        Log.Info(string.Format("Lorrilia Service Start."));
+                        sc.Start();
 
-                    Log.Info(string.Format("Lorrilia Service WaitForRunning."));
-                    // This waits with no timeout on a thread-pool thread. A later tick can fire
-                    // and run alongside while this one waits.
-                    sc.WaitForStatus(ServiceControllerStatus.Running);
+                        Log.Info(string.Format("Lorrilia Service WaitForRunning."));
+                        // This waits with no timeout on a thread-pool thread. A later tick can fire
+                        // and run alongside while this one waits.
+                        sc.WaitForStatus(ServiceControllerStatus.Running);
 
-                    Log.Info(string.Format("Lorrilia Service Start Complete."));
+                        Log.Info(string.Format("Lorrilia Service Start Complete."));
+                    }
                 }
             }
             catch (Exception e)
@@ -956,17 +959,40 @@ namespace BrameVo
                 using (HttpListenerResponse response = context.Response)
                 {
                     string responseStr = "";
-                    // The body is parsed outside the inner try. A body that fails to parse reaches
-                    // the outer catch, which only logs under "snmp-walkget" and writes no JSON.
-                    SnmpRequest reqSnmp =
-                        JsonConvert.DeserializeObject<SnmpRequest>(GetJsonParameter(context.Request));
+                    SnmpRequest reqSnmp;
+                    long reqId;
+                    try
+                    {
+                        reqSnmp =
+                            JsonConvert.DeserializeObject<SnmpRequest>(GetJsonParameter(context.Request));
+                        // reqId is read here so that every log line in both branches carries it.
+                        reqId = reqSnmp.RequestId;
+                    }
+                    catch (Exception e)
+                    {
+                        // A body that is missing, not JSON or fails to parse is answered with its
+                        // cause, like any other failure.
+                        response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                        response.StatusDescription = "Internal Server Error";
+
+                        Log.Error(string.Format("reqtype = {0}, sc = {1}, message = {2}",
+                            "snmp-walkget", response.StatusCode, e.Message));
+
+                        WriteResponse(response, JsonConvert.SerializeObject(
+                            new Dictionary<string, object>()
+                            {
+                                {"successFlg", false}
+                                , {"message", e.Message}
+                            }
+                            , Formatting.Indented
+                            ));
+                        return;
+                    }
 
                     response.StatusCode = (int)HttpStatusCode.OK;
                     response.StatusDescription = "OK";
                     response.ContentType = "application/json";
 
-                    // reqId is read here so that every log line in both branches carries it.
-                    long reqId = reqSnmp.RequestId;
                     Snmp snmp = new Snmp();
                     try
                     {
@@ -1082,14 +1108,39 @@ namespace BrameVo
                 using (HttpListenerResponse response = context.Response)
                 {
                     string responseStr = "";
-                    SnmpRequest reqSnmp =
-                        JsonConvert.DeserializeObject<SnmpRequest>(GetJsonParameter(context.Request));
+                    SnmpRequest reqSnmp;
+                    long reqId;
+                    try
+                    {
+                        reqSnmp =
+                            JsonConvert.DeserializeObject<SnmpRequest>(GetJsonParameter(context.Request));
+                        reqId = reqSnmp.RequestId;
+                    }
+                    catch (Exception e)
+                    {
+                        // A body that is missing, not JSON or fails to parse is answered with its
+                        // cause, like any other failure.
+                        response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                        response.StatusDescription = "Internal Server Error";
+
+                        Log.Error(string.Format("reqtype = {0}, sc = {1}, message = {2}",
+                            "snmp-getwalk", response.StatusCode, e.Message));
+
+                        WriteResponse(response, JsonConvert.SerializeObject(
+                            new Dictionary<string, object>()
+                            {
+                                {"successFlg", false}
+                                , {"message", e.Message}
+                            }
+                            , Formatting.Indented
+                            ));
+                        return;
+                    }
 
                     response.StatusCode = (int)HttpStatusCode.OK;
                     response.StatusDescription = "OK";
                     response.ContentType = "application/json";
 
-                    long reqId = reqSnmp.RequestId;
                     Snmp snmp = new Snmp();
                     try
                     {
