@@ -96,8 +96,7 @@ namespace QuaraLin
             return ExecuteWithScope(scope =>
             {
                 var query = new ObjectQuery(wql);
-                var result = Query(scope, query);
-                return result;
+                return Query(scope, query);
             });
         }
 
@@ -127,8 +126,7 @@ namespace QuaraLin
             return ExecuteWithScope(scope =>
             {
                 var query = new ObjectQuery(wql);
-                var result = QueryAndSave(saveFilePath, scope, query, maxCount, watchDogTimeout);
-                return result;
+                return QueryAndSave(saveFilePath, scope, query, maxCount, watchDogTimeout);
             });
         }
 
@@ -269,7 +267,7 @@ namespace QuaraLin
 
         private static string HelperFailureMessage(Exception e)
         {
-            return "Failed to connect to server. (helper: " + e.Message + ")";
+            return ConnectFailedMessage + " (helper: " + e.Message + ")";
         }
 
         private static string ErrorResponse(string message)
@@ -325,9 +323,7 @@ namespace QuaraLin
 
         private ManagementScope InitLocalScope()
         {
-            var root = "\\\\.\\ROOT\\cimv2";
-            var scope = new ManagementScope(root);
-            return scope;
+            return new ManagementScope("\\\\.\\ROOT\\cimv2");
         }
 
         private ManagementScope InitRemoteScope()
@@ -343,8 +339,7 @@ namespace QuaraLin
             option.Authority = string.Format("ntlmdomain:{0}", this.domain);
             option.Timeout = new TimeSpan(0, 0, timeoutSec);
             var path = string.Format(@"\\{0}\ROOT\CIMV2", this.serverAddress);
-            var scope = new System.Management.ManagementScope(path, option);
-            return scope;
+            return new ManagementScope(path, option);
         }
 
         /// <summary>
@@ -379,7 +374,7 @@ namespace QuaraLin
                         count += 1;
                         // 출력데이터 편집
                         var data = row["Data"] is byte[] ? string.Join(",", (((byte[])(row["Data"])).Select((p) => { return p.ToString(); })).ToArray()) : string.Concat(row["Data"]);
-                        var gitStrings = row["InsertionStrings"] is string[] ? string.Join(",", (((string[])(row["InsertionStrings"])).Select((p) => { return p.ToString(); })).ToArray()) : string.Concat(row["InsertionStrings"]);
+                        var insertionStrings = row["InsertionStrings"] is string[] ? string.Join(",", (((string[])(row["InsertionStrings"])).Select((p) => { return p.ToString(); })).ToArray()) : string.Concat(row["InsertionStrings"]);
                         // A fixed property list. A row lacking any of these properties throws from
                         // the indexer, and the catch ends the run.
                         Dictionary<string, string> colDic = new Dictionary<string, string> {
@@ -390,7 +385,7 @@ namespace QuaraLin
                             { "EventCode", string.Concat(row["EventCode"]) },
                             { "EventIdentifier", string.Concat(row["EventIdentifier"]) },
                             { "EventType", string.Concat(row["EventType"]) },
-                            { "InsertionStrings", gitStrings },
+                            { "InsertionStrings", insertionStrings },
                             { "Logfile", string.Concat(row["Logfile"]) },
                             { "Message", string.Concat(row["Message"]) },
                             { "RecordNumber", string.Concat(row["RecordNumber"]) },
