@@ -124,7 +124,7 @@ namespace GaldeVex
             {
                 ping.Dispose();
             }
-            bool successFlg = recvCount > 0 ? true : false;
+            bool successFlg = recvCount > 0;
             long avg = 0;
             int packetLoss = 0;
             if (successFlg)
@@ -146,7 +146,7 @@ namespace GaldeVex
                 }
                 packetLoss = 100;
             }
-            PingEntry pingEntry = new PingEntry()
+            return new PingEntry()
             {
                 Hostname = hostname,
                 BufferSize = bufferSize,
@@ -162,12 +162,10 @@ namespace GaldeVex
                 SuccessFlg = successFlg,
                 Message = message
             };
-            return pingEntry;
         }
         public static string TracerouteToFormattedString(string address, int timeout, int maxHops)
         {
-            IEnumerable<TracertEntry> tracertEntry = Pinger.Tracert(address, timeout, maxHops);
-            return Pinger.FormatTrace(address, maxHops, tracertEntry);
+            return FormatTrace(address, maxHops, Tracert(address, timeout, maxHops));
         }
         /// <summary>
         /// This is an iterator, so the argument checks and every probe run only when the result is
