@@ -98,19 +98,19 @@ namespace BrameVo
                 {
                     if (!string.IsNullOrWhiteSpace(str))
                     {
-                        string temp = str.Trim();
+                        string line = str.Trim();
                         // Lines starting with # after trimming are comments.
-                        if (!temp.Trim().StartsWith("#"))
+                        if (!line.StartsWith("#"))
                         {
                             // Splits at the first '=' only, so values may contain '='. Spaces
                             // around '=' stay, e.g. "a = b" gives key "a " and value " b".
-                            string[] tempArr = temp.Split(new char[] { '=' }, 2);
-                            if (tempArr.Length < 2)
+                            string[] keyValue = line.Split(new char[] { '=' }, 2);
+                            if (keyValue.Length < 2)
                             {
                                 continue;
                             }
-                            string name = tempArr[0];
-                            string value = tempArr[1];
+                            string name = keyValue[0];
+                            string value = keyValue[1];
                             // A repeated key keeps its last value.
                             if (properties.ContainsKey(name))
                             {

@@ -144,7 +144,7 @@ namespace BrameVo
                 Array.Reverse(files);
                 for (int i = 0; i < files.Length; i++)
                 {
-                    Console.WriteLine(files[i].ToString());
+                    Console.WriteLine(files[i]);
                 }
                 
             }
