@@ -228,10 +228,10 @@ namespace BrameVo
                 // while running.
                 if (enable == false)
                 {
-                    Log.Info(string.Format("Lorrilia watcher disabled"));
+                    Log.Info("Lorrilia watcher disabled");
                     return;
                 }
-                Log.Info(string.Format("Lorrilia Watcher Invoked"));
+                Log.Info("Lorrilia Watcher Invoked");
 
                 // Disposed at the end of each tick, so no handle outlives its check.
                 using (ServiceController sc = new ServiceController(LORRILIA_SERVICE_NAME))
@@ -240,19 +240,19 @@ namespace BrameVo
                     // tick.
                     if(sc.Status == ServiceControllerStatus.Running)
                     {
-                        Log.Info(string.Format("Lorrilia Service is running."));
+                        Log.Info("Lorrilia Service is running.");
                     }
                     else if (sc.Status == ServiceControllerStatus.Stopped)
                     {
-                        Log.Info(string.Format("Lorrilia Service Start."));
+                        Log.Info("Lorrilia Service Start.");
                         sc.Start();
 
-                        Log.Info(string.Format("Lorrilia Service WaitForRunning."));
+                        Log.Info("Lorrilia Service WaitForRunning.");
                         // This waits with no timeout on a thread-pool thread. A later tick can fire
                         // and run alongside while this one waits.
                         sc.WaitForStatus(ServiceControllerStatus.Running);
 
-                        Log.Info(string.Format("Lorrilia Service Start Complete."));
+                        Log.Info("Lorrilia Service Start Complete.");
                     }
                 }
             }
@@ -404,8 +404,7 @@ namespace BrameVo
                         response.StatusDescription = "Not Found";
                         using (StreamWriter writer = new StreamWriter(context.Response.OutputStream))
                         {
-                            String responseStr = "Not Found";
-                            writer.Write(responseStr);
+                            writer.Write("Not Found");
                         }
                         Log.Error(string.Format("sc=404, method = {0}, urlpath = {1}", reqMethod, rawUrl));
                     }
@@ -785,28 +784,23 @@ namespace BrameVo
         /// </summary>
         private static void CheckSnmpTypeAndThrowException(Variable val)
         {
-            var message = "";
             SnmpType responseType = val.Data.TypeCode;
 
             if (responseType == SnmpType.Null)
             {
-                message = "Null ";
-                throw new Exception(message);
+                throw new Exception("Null ");
             }
             else if (responseType == SnmpType.NoSuchObject)
             {
-                message = "NoSuchObject";
-                throw new Exception(message);
+                throw new Exception("NoSuchObject");
             }
             else if (responseType == SnmpType.NoSuchInstance)
             {
-                message = "NoSuchInstance";
-                throw new Exception(message);
+                throw new Exception("NoSuchInstance");
             }
             else if(responseType == SnmpType.Unknown)
             {
-                message = "Unknown";
-                throw new Exception(message);
+                throw new Exception("Unknown");
             }
         }
 
@@ -1280,7 +1274,7 @@ namespace BrameVo
                 // that raw count. For example, a span of 1.5 s is 1500 ms, divided by 10 gives
                 // 150, which goes out as "Data" while "TimeSpan" keeps the text.
                 double doTime = span.TotalMilliseconds / 10d;
-                objDic.Add("Data", (Int64)Convert.ToInt64(doTime));
+                objDic.Add("Data", Convert.ToInt64(doTime));
                 objDic.Add("TimeSpan", timeSpan);
             }
             else
@@ -1354,12 +1348,9 @@ namespace BrameVo
                 Directory.CreateDirectory(tmpPath);
             }
 
-            Guid g = Guid.NewGuid();
-            string compute = g.ToString();
-
             // collectId and the GUID are joined with no separator. For example, "c1" gives
             // "temp\c1" followed by the 36-character GUID and ".json".
-            string savePath = tmpPath + '\\' + collectId + compute + ".json";
+            string savePath = tmpPath + '\\' + collectId + Guid.NewGuid() + ".json";
 
             // Both sides are made absolute so that ".." or a rooted part in collectId is resolved
             // before comparing. The trailing directory separator keeps a sibling such as "temp2\x"

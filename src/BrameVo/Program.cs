@@ -14,8 +14,8 @@ namespace BrameVo
             // Manager hosts it.
             if (Environment.UserInteractive)
             {
-                BrameVo service1 = new BrameVo();
-                service1.TestStartupAndStop(args);
+                BrameVo service = new BrameVo();
+                service.TestStartupAndStop(args);
             }
             else
             {
