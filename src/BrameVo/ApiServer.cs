@@ -1273,8 +1273,8 @@ namespace BrameVo
                 // TimeTicks count hundredths of a second, so the parsed span is turned back into
                 // that raw count. For example, a span of 1.5 s is 1500 ms, divided by 10 gives
                 // 150, which goes out as "Data" while "TimeSpan" keeps the text.
-                double doTime = span.TotalMilliseconds / 10d;
-                objDic.Add("Data", Convert.ToInt64(doTime));
+                double timeTicks = span.TotalMilliseconds / 10d;
+                objDic.Add("Data", Convert.ToInt64(timeTicks));
                 objDic.Add("TimeSpan", timeSpan);
             }
             else
